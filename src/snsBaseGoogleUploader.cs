@@ -72,6 +72,10 @@ namespace edcPlugins
 		{
 			//initially assume that we are logging in
 			m_loggingState =LoginStatus.INITIAL;
+			if (TryLoadGoogleTokenFromProperties())
+			{
+				ObtainNewGoogleAccessToken();
+			}
 
 			m_send.StopProgress();
 
@@ -144,24 +148,25 @@ namespace edcPlugins
 						// Close the Stream object.
 						dataStream.Close();
 
-						WebResponse response = request.GetResponse();
-						using (Stream responseStream = response.GetResponseStream())
+						try
 						{
-							DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(GoogleAuthData));
-
-							try
+							WebResponse response = request.GetResponse();
+							using (Stream responseStream = response.GetResponseStream())
 							{
+								DataContractJsonSerializer jsonSerializer = new DataContractJsonSerializer(typeof(GoogleAuthData));
+
 								// A failed or non-JSON response is reported but not rethrown, and
 								// navigateTopSignedInURL still runs afterwards. If refresh_token
 								// is missing, the ToString call throws and lands in the same
 								// catch.
 								m_googleAuthData = jsonSerializer.ReadObject(responseStream) as GoogleAuthData;
-								String refreshToken = m_googleAuthData.refresh_token.ToString();
+								object refreshToken = m_googleAuthData.refresh_token.ToString();
+								m_send.Write("boot.save.sns.googledocs.refresh_token", ref refreshToken);
 							}
-							catch (Exception ex)
-							{
-								m_errorHandler.ReportError(this, ex);
-							}
+						}
+						catch (Exception ex)
+						{
+							m_errorHandler.ReportError(this, ex);
 						}
 					}
 

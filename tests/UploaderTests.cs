@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 using EDCSender;
@@ -9,6 +10,7 @@ using Stubs;
 using Xunit;
 public class UploaderTests
 {
+	const string sTokenKey = "boot.save.sns.googledocs.refresh_token=";
 	const string sCodeUrl = "http://www.docs-creator.example/edc?state=%2Fprofile&code=";
 	static readonly string s_sDir = Path.Combine(Path.GetTempPath(), "edcTests" + Guid.NewGuid().ToString("N"));
 	static readonly GoogleStandIn s_standIn = new GoogleStandIn(s_sDir);
@@ -61,7 +63,12 @@ public class UploaderTests
 	static bool Uploaded(string sFolder, string sFile)
 	{
 		string sDoc = Path.Combine(s_sDir, "docs", sFolder, Path.GetFileName(sFile));
-		return File.Exists(sDoc) && Convert.ToBase64String(File.ReadAllBytes(sDoc)) == Convert.ToBase64String(File.ReadAllBytes(sFile));
+		return File.Exists(sDoc) && File.ReadAllBytes(sDoc).SequenceEqual(File.ReadAllBytes(sFile));
+	}
+
+	string KeptToken()
+	{
+		return Array.Find(File.ReadAllLines(m_sProperties), sLine => sLine.StartsWith(sTokenKey)).Substring(sTokenKey.Length);
 	}
 
 	int Count(string sLine)
@@ -78,6 +85,39 @@ public class UploaderTests
 		Assert.True(plugin.bSignedInPage);
 		Assert.True(Uploaded("F1", files[0]) && Uploaded("F1", files[1]));
 		Assert.EndsWith("base.scale = 100" + Environment.NewLine + "progress stopped" + Environment.NewLine, m_output.ToString());
+		Assert.Contains("refresh " + KeptToken(), File.ReadAllLines(Path.Combine(s_sDir, "issued.txt")));
+	}
+
+	[Fact]
+	public void KeptTokenSignsInAtStart()
+	{
+		Start(new string[0], sCodeUrl + Guid.NewGuid());
+		string[] files = { NewFile() };
+		Plugin plugin = Start(files);
+		Assert.True(plugin.bSignedInPage);
+		Upload(plugin);
+		Assert.True(Uploaded("root", files[0]));
+	}
+
+	[Fact]
+	public void RefusedKeptTokenIsReportedAndSignInRestarts()
+	{
+		File.WriteAllText(m_sProperties, sTokenKey + "never-issued");
+		Plugin plugin = Start(new[] { NewFile() });
+		Assert.False(plugin.bSignedInPage);
+		Assert.Contains("error: ", m_output.ToString());
+		Upload(plugin);
+		Assert.Contains("error 108", m_output.ToString());
+	}
+
+	[Fact]
+	public void CodeUsedTwiceIsReported()
+	{
+		string sUrl = sCodeUrl + Guid.NewGuid();
+		Start(new string[0], sUrl);
+		Assert.DoesNotContain("error", m_output.ToString());
+		Start(new string[0], sUrl);
+		Assert.Contains("error: ", m_output.ToString());
 	}
 
 	[Fact]
@@ -108,6 +148,16 @@ public class UploaderTests
 		plugin.ProcessAutorizedURL(snsBaseGoogleUploader.googleDriveLoginSuccess);
 		Assert.Equal(snsBaseGoogleUploader.LoginStatus.LOGGED_ID, plugin.State);
 		Assert.Equal(2, Count("refresh"));
+	}
+
+	[Fact]
+	public void LogoutEmptiesKeptTokenAndRestartsSignIn()
+	{
+		Plugin plugin = Start(new string[0], sCodeUrl + Guid.NewGuid(), "https://accounts.google.com/Logout");
+		Assert.Equal("", KeptToken());
+		Assert.Equal(snsBaseGoogleUploader.LoginStatus.LOGGED_OUT, plugin.State);
+		plugin.ProcessAutorizedURL("https://accounts.google.com/ServiceLogin");
+		Assert.Equal(snsBaseGoogleUploader.LoginStatus.INITIAL, plugin.State);
 	}
 
 	[Theory]
