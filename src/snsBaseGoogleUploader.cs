@@ -347,7 +347,7 @@ namespace edcPlugins
 		/// <summary>
 		/// m_percent is the index of the next file, not a percentage. It is advanced before the
 		/// bounds check, so each completion starts at most one more upload. A failed UploadImage
-		/// call still returns true and skips the progress update.
+		/// call stops the batch with CancelUpload(false) and still returns true.
 		/// </summary>
 		protected virtual bool continueUpload()
 		{
@@ -362,6 +362,10 @@ namespace edcPlugins
 						m_send.OnChange(CEDCSender.GUID_EDCPBase, "base.scale", ref pr);
 						m_send.Refresh();
 					}
+				}
+				else
+				{
+					CancelUpload(false);
 				}
 				return true;
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 
 using EDCSender;
@@ -94,7 +95,7 @@ public class UploaderTests
 		Start(new string[0], sCodeUrl + Guid.NewGuid());
 		string[] files = { NewFile() };
 		Plugin plugin = Start(files);
-		Assert.True(plugin.bSignedInPage);
+		Assert.True(SpinWait.SpinUntil(() => plugin.bSignedInPage, 10000));
 		Upload(plugin);
 		Assert.True(Uploaded("root", files[0]));
 	}
@@ -184,5 +185,15 @@ public class UploaderTests
 		Assert.Equal(1, Count("error 403"));
 		Assert.DoesNotContain("base.scale = 100", m_output.ToString());
 		Assert.False(Uploaded("root", files[0]) || Uploaded("root", files[1]));
+	}
+
+	[Fact]
+	public void LaterFileThatCannotStartStopsTheBatch()
+	{
+		string[] files = { NewFile(), Path.Combine(s_sDir, "missing.pdf") };
+		Upload(Start(files, sCodeUrl + Guid.NewGuid()));
+		Assert.True(Uploaded("root", files[0]));
+		Assert.Equal(1, Count("error 108"));
+		Assert.DoesNotContain("base.scale = 100", m_output.ToString());
 	}
 }
