@@ -180,11 +180,10 @@ namespace edcPlugins
 			// Runs for every incoming URL, including the redirect above. A folder id after
 			// "ddrp=1#folders/" becomes the current album, and a "my-drive" URL resets it to the
 			// root.
-			const string fldr = googleFolderUrl;
-			int iFldr = sUrl.IndexOf(fldr);
+			int iFldr = sUrl.IndexOf(googleFolderUrl);
 			if (iFldr >= 0)
 			{
-				iFldr = iFldr + fldr.Length;
+				iFldr = iFldr + googleFolderUrl.Length;
 				m_sCurrAlbum = sUrl.Substring(iFldr);
 			}
 			if (sUrl.IndexOf("my-drive")>=0)
@@ -207,11 +206,9 @@ namespace edcPlugins
 		protected bool TryLoadGoogleTokenFromProperties()
 		{
 			object objfromProperty = 0;
-			IntPtr title;
-			title = new IntPtr();
 			string sDocGoogle = "boot.save.sns.googledocs.refresh_token";
 			//FIRST JUST TAKE THE REFRESH TOKEN FROM PROPERTIES!!!
-			if (null == m_googleAuthData && m_send.Read(sDocGoogle, ref objfromProperty, title) == 0)
+			if (null == m_googleAuthData && m_send.Read(sDocGoogle, ref objfromProperty, IntPtr.Zero) == 0)
 			{
 				m_googleAuthData = new GoogleAuthData();
 				m_googleAuthData.refresh_token = objfromProperty.ToString();
