@@ -332,7 +332,7 @@ namespace edcPlugins
 		protected void onGoogleProgress(object sender, AsyncOperationProgressEventArgs e)
 		{
 			float f = m_sFiles.Length;
-			Object pr = (uint)((e.ProgressPercentage / f) + ((float)(m_percent * 100)) / f);
+			Object pr = (uint)((e.ProgressPercentage / f) + (m_percent * 100) / f);
 			if (m_send != null)
 				m_send.OnChange(CEDCSender.GUID_EDCPBase, "base.scale", ref pr);
 		}
